@@ -233,8 +233,7 @@ namespace KeyAuth_WPF_Example
         {
             try
             {
-                var dateTimeOffset = System.DateTimeOffset.FromUnixTimeSeconds(unixtime);
-                return dateTimeOffset.LocalDateTime;
+                return DateTimeOffset.FromUnixTimeSeconds(unixtime).LocalDateTime;
             }
             catch
             {
